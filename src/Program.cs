@@ -97,7 +97,7 @@ namespace NorriTo
             var exeFile = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
             exeFile = System.IO.Path.GetDirectoryName(exeFile);
             sbLog.Append(System.IO.Path.Combine(exeFile, "log4net.Config"));
-            var tt = sbLog.ToString().Substring(6);
+            var tt = sbLog.ToString().Substring(5).TrimStart('\\');
             if (System.IO.File.Exists(tt))
             {
                 XmlConfigurator.Configure(new System.IO.FileInfo(tt));
