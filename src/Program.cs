@@ -259,6 +259,7 @@ namespace NorriTo
         /// <param name="value"></param>
         private static void server_SessionClosed(WebSocketSession session, SuperSocket.SocketBase.CloseReason value)
         {
+            Log.WriteLog("close connect  " + session.SessionID, value.ToString());
         }
         #endregion
 

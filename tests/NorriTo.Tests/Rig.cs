@@ -21,6 +21,7 @@ namespace NorriTo.Tests
         public Proc(string file, string args, string dir)
         {
             P = new Process { StartInfo = new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true } };
+            P.StartInfo.EnvironmentVariables["TERM"] = "xterm"; // as in a person's terminal
             P.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             P.Start();
             P.BeginOutputReadLine();
