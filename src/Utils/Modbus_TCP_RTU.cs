@@ -404,10 +404,10 @@ namespace NorriTo.Utils
             {
                 sendmessage[i] = bytes[i];
             }
-            // Data bytes are written in reverse order: the last packed byte goes first.
+            // Data bytes go first byte first, as Modbus_Read_Coils_Value unpacks them.
             for (int i = byteNumber; i > 0; i--)
             {
-                sendmessage[13 + byteNumber - i] = Convert.ToByte(intvalue[i - 1]);
+                sendmessage[13 + i - 1] = Convert.ToByte(intvalue[i - 1]);
             }
             newclient.Send(sendmessage);
 
