@@ -151,7 +151,9 @@ namespace Plc
             int function = request[7];
             int address = request[8] << 8 | request[9];
             int count = request[10] << 8 | request[11];
-            byte[] pdu;
+            // Functions 6, 15 and 16 answer with their address and count or value.
+            byte[] pdu = new byte[5];
+            Array.Copy(request, 8, pdu, 1, 4);
             switch (function)
             {
                 case 3:
@@ -165,20 +167,14 @@ namespace Plc
                     break;
                 case 6:
                     device.Registers[address] = (ushort)count;
-                    pdu = new byte[5];
-                    Array.Copy(request, 8, pdu, 1, 4);
                     break;
                 case 15:
                     for (int i = 0; i < count; i++)
                         device.Coils[address + i] = (request[13 + i / 8] >> (i % 8) & 1) == 1;
-                    pdu = new byte[5];
-                    Array.Copy(request, 8, pdu, 1, 4);
                     break;
                 case 16:
                     for (int i = 0; i < count; i++)
                         device.Registers[address + i] = (ushort)(request[13 + 2 * i] << 8 | request[14 + 2 * i]);
-                    pdu = new byte[5];
-                    Array.Copy(request, 8, pdu, 1, 4);
                     break;
                 default:
                     pdu = new byte[] { 0, 1 };

@@ -1,8 +1,8 @@
 // Stand-in for the SuperWebSocket package (not served here): only the members Program uses.
 // The WebSocket protocol itself is handed on to the served package WebSocketSharp-netstandard.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
 using WebSocketSharp;
@@ -60,7 +60,6 @@ namespace SuperWebSocket
 
     public class WebSocketServer
     {
-        private readonly ConcurrentDictionary<string, WebSocketSession> sessions = new ConcurrentDictionary<string, WebSocketSession>();
         private WebSocketSharp.Server.WebSocketServer server;
 
         public event Action<WebSocketSession> NewSessionConnected;
@@ -69,7 +68,6 @@ namespace SuperWebSocket
 
         internal void Opened(WebSocketSession session)
         {
-            sessions[session.SessionID] = session;
             NewSessionConnected?.Invoke(session);
         }
 
@@ -80,8 +78,6 @@ namespace SuperWebSocket
 
         internal void Closed(WebSocketSession session)
         {
-            WebSocketSession removed;
-            sessions.TryRemove(session.SessionID, out removed);
             SessionClosed?.Invoke(session, CloseReason.ClientClosing);
         }
 
@@ -100,7 +96,7 @@ namespace SuperWebSocket
 
         public IEnumerable<WebSocketSession> GetAllSessions()
         {
-            return sessions.Values;
+            return server.WebSocketServices["/"].Sessions.Sessions.Cast<WebSocketSession>();
         }
     }
 }
