@@ -49,6 +49,8 @@ namespace NorriTo
             CTRL_SHUTDOWN_EVENT = 6
         }
         private delegate bool HandlerRoutine(CtrlType CtrlType);
+        // Held here so the delegate handed to native code is not collected while it is registered.
+        private static HandlerRoutine ctrlHandler = ConsoleCtrlCheck;
 
         [DllImport("Kernel32")]
         private static extern bool SetConsoleCtrlHandler(HandlerRoutine Handler, bool Add);
@@ -59,7 +61,7 @@ namespace NorriTo
             // The handler only raises _closing, and the key loop in Main asks for confirmation.
             // Returning true keeps Ctrl+C from ending the process; close, logoff and shutdown
             // still end it once the handler returns.
-            SetConsoleCtrlHandler(ConsoleCtrlCheck, true);
+            SetConsoleCtrlHandler(ctrlHandler, true);
 
             Process currentProcess = Process.GetCurrentProcess();
             var scriptName = currentProcess.ProcessName.Replace(".vshost", string.Empty);
@@ -542,6 +544,7 @@ namespace NorriTo
                         if (InitCommonVars.g_new_Plcs[i].last_state > 0)
                         {
                             uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
+                            rdc_temp.int_flowmeter = InitCommonVars.g_new_Plcs[i].flowMeter;
                             #region 取流策的流量
                             if (InitCommonVars.g_new_Plcs[i].last_state == 1)
                             {
@@ -570,7 +573,6 @@ namespace NorriTo
                                 rdc_temp.c_flow_max = "0";
                             }
                             #endregion 取流策的流量
-                            rdc_temp.int_flowmeter = InitCommonVars.g_new_Plcs[i].flowMeter;
                             rdc_temp.c_equipment = InitCommonVars.g_new_Plcs[i].id_equipment;
                             rdc_temp.c_reportId = InitCommonVars.g_new_Plcs[i].id_rpt03;
                             rdc_temp.c_step = InitCommonVars.g_new_Plcs[i].last_state.ToString();
@@ -670,6 +672,8 @@ namespace NorriTo
                             case 1:
                                 InitCommonVars.g_new_Plcs[i].feed_state = 1;
                                 InitCommonVars.g_new_Plcs[i].feed_date_begin = date;
+                                // A meter preset by the backend counts from its total at the stage start.
+                                if (InitCommonVars.g_new_Plcs[i].flowMeter > 0) { InitCommonVars.g_new_Plcs[i].flow_start = InitCommonVars.flowMeterDict[InitCommonVars.g_new_Plcs[i].flowMeter].curFlow; }
                                 break;
                             case 2:
                                 InitCommonVars.g_new_Plcs[i].squeeze_state = 1;

@@ -53,6 +53,7 @@ namespace NorriTo.Utils
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 return "";
             }
 
@@ -86,6 +87,7 @@ namespace NorriTo.Utils
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 return "";
             }
 

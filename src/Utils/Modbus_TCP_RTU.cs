@@ -59,6 +59,7 @@ namespace NorriTo.Utils
             IPAddress ip = IPAddress.Parse(IP_Address);
             ie = new IPEndPoint(ip, Convert.ToInt32(PC_Port));
          
+            newclient?.Close();
             //创建1个client对象
             newclient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
             {
@@ -68,7 +69,7 @@ namespace NorriTo.Utils
             try
             {
                 // A failed connect leaves newclient created but unconnected; later calls will
-                // retry Connect on it.
+                // reopen it.
                 newclient.Connect(ie);
             }
             catch (SocketException e)
@@ -127,9 +128,9 @@ namespace NorriTo.Utils
         public string[] Modbus_Read_Coils_Value(int id, int address, int number)
         {
             
-            // Connect failures here are not caught and reach the caller.
+            // A failed reopen is logged, and the send below then throws to the caller.
             if (!newclient.Connected)
-            { newclient.Connect(ie); }
+            { Modbus_TCP_ReOpen(); }
             int byteNumber = 0;
             string[] Strcoilvalue = new string[number]; //定义数组长度用以存储每一个线圈内的值
             //判断需要接收的数据需要用几个字节表示
@@ -142,13 +143,12 @@ namespace NorriTo.Utils
             // Buffer sized as the data bytes plus 9 header bytes.
             byte[] Receivevalue = new byte[byteNumber + 9];//定义接受的数组
             byte[] coilvalue = new byte[byteNumber];//定义线圈值的数组
-            byte[] Send_B_UShortArray = new byte[8];//定义发送数组
+            // MBAP header with transaction id 1, protocol 0 and length 6, then unit, function 1,
+            // start and count big-endian, as Modbus_Read_Holding_Register sends.
+            byte[] Send_B_UShortArray = new byte[] { 0, 1, 0, 0, 0, 6, Convert.ToByte(id), 1, Convert.ToByte(address / 256), Convert.ToByte(address % 256), Convert.ToByte(number / 256), Convert.ToByte(number % 256) };//定义发送数组
 
             // Unused.
             byte[] sendmessage = new byte[5 + 2 * number];
-            // Builds an 8-byte RTU-style frame with CRC, not the MBAP-headed frame the other
-            // methods send; id is ignored and unit 1 is fixed.
-            BuildMessage(1, 1, (ushort)address, (ushort)number, ref Send_B_UShortArray);
             newclient.Send(Send_B_UShortArray);
             // Gives the device time to answer before the single Receive call.
             Thread.Sleep(200);//等待200毫秒
@@ -156,9 +156,9 @@ namespace NorriTo.Utils
             int CountBit = newclient.Receive(Receivevalue, Receivevalue.Length, System.Net.Sockets.SocketFlags.None);
             for (int j = 0; j < byteNumber; j++)
             {
-                // Coil data is read from offset 3 of the reply, i.e. right after unit, function
-                // and byte count in an RTU-style frame.
-                coilvalue[j] = Receivevalue[j + 3];
+                // Coil data is read from offset 9 of the reply, i.e. right after the MBAP header,
+                // function and byte count.
+                coilvalue[j] = Receivevalue[j + 9];
                 int sss = coilvalue[j];
                 // Bits are unpacked least significant first, so coil address+0 is bit 0 of the
                 // first byte.
@@ -236,7 +236,7 @@ namespace NorriTo.Utils
             {
                 //判断是否断线
                 if (!newclient.Connected)
-                { newclient.Connect(ie); }
+                { Modbus_TCP_ReOpen(); }
 
                 // Reply is a 9-byte header (7-byte MBAP plus function and byte count) followed by
                 // 2 bytes per register.
@@ -250,7 +250,11 @@ namespace NorriTo.Utils
                 newclient.Send(bytes);
                 Console.WriteLine("Send CMD Success");
                 //接受服务器返回值
-                newclient.Receive(ReceiveMessage);
+                for (int got = 0, n; got < ReceiveMessage.Length; got += n)
+                {
+                    // The reply may come in several segments; a closed connection fails the read.
+                    if ((n = newclient.Receive(ReceiveMessage, got, ReceiveMessage.Length - got, SocketFlags.None)) == 0) { throw new SocketException((int)SocketError.ConnectionReset); }
+                }
                 Console.WriteLine("Receive CMD Success");
                 //将二进制转换为数据值
                 for (int i = 0; i < number; i++)
@@ -267,7 +271,7 @@ namespace NorriTo.Utils
 
                 Console.WriteLine("Modbus_X03:" + IP_Address + "|Error:" + ret.code + "", ex.Message);
                 // 执行重连
-                ret.code = Modbus_TCP_ReOpen() ? 0 : -1;
+                ret.code = Modbus_TCP_ReOpen() ? 1 : -1;
                 Log.WriteLog("Modbus_X03:" + IP_Address + "|reOpen:" + ret.code + "", ex.Message);
                 return ret;
             }
@@ -283,11 +287,11 @@ namespace NorriTo.Utils
         {
             if (!newclient.Connected)
             {
-                newclient.Connect(ie);
+                Modbus_TCP_ReOpen();
                 Log.WriteLog("connect2tcp", address + "|" + (value ? "1" : "0"));
             }
             byte[] ReceiveMessage = new byte[12];//数据流
-            byte[] bytes = new byte[8];
+            byte[] bytes = new byte[12];
             byte[] sendmessage = new byte[6];
             byte[] CRC = new byte[2];
 
@@ -296,19 +300,18 @@ namespace NorriTo.Utils
             {
                 if (value) { err = 0xff; }
                 else { err = 0x00; }
-                // Frame is RTU-style (unit 1, function 5, CRC) regardless of id.
-                bytes[0] = 1;
-                bytes[1] = 5;
-                bytes[2] = (byte)(address >> 8);
-                bytes[3] = (byte)address;
+                // MBAP header with transaction id 1, protocol 0 and length 6, then unit, function 5
+                // and address.
+                bytes[1] = 1;
+                bytes[5] = 6;
+                bytes[6] = Convert.ToByte(id);
+                bytes[7] = 5;
+                bytes[8] = (byte)(address >> 8);
+                bytes[9] = (byte)address;
                 // Modbus coil-on is 0xFF00 and coil-off is 0x0000.
-                if (value) { bytes[4] = 0xFF; }
-                else { bytes[4] = 0x00; }
-                bytes[5] = 0x00;
-                GetCRC(bytes, ref CRC);//原始数据，CRC字节
-
-                bytes[bytes.Length - 2] = CRC[0];
-                bytes[bytes.Length - 1] = CRC[1];
+                if (value) { bytes[10] = 0xFF; }
+                else { bytes[10] = 0x00; }
+                bytes[11] = 0x00;
             }
             catch (Exception e)
             {
@@ -322,8 +325,8 @@ namespace NorriTo.Utils
                 //接受服务器返回值
                 newclient.Receive(ReceiveMessage);
                 bool ret;
-                // Treats the coil as on when byte 4 of the echoed reply is 0xFF.
-                if (ReceiveMessage[4] == 0xff)
+                // Treats the coil as on when byte 10 of the echoed reply is 0xFF.
+                if (ReceiveMessage[10] == 0xff)
                     ret = true;
                 else
                     ret = false;
@@ -345,7 +348,7 @@ namespace NorriTo.Utils
         public int Modbus_Write_Single_Holding_Register(int id, int address, int value)
         {
             if (!newclient.Connected)
-            { newclient.Connect(ie); }
+            { Modbus_TCP_ReOpen(); }
             int hexValue;
             byte[] ReceiveMessage = new byte[12];//数据流
             // Function 6 with an MBAP header; value must be 0..65535 or Convert.ToByte throws.
@@ -369,7 +372,7 @@ namespace NorriTo.Utils
         public byte[] Modbus_Write_Coils_Value(int id, int address, bool[] value)
         {
             if (!newclient.Connected)
-            { newclient.Connect(ie); }
+            { Modbus_TCP_ReOpen(); }
             int byteNumber = 0;
             byte[] ReceiveMessage = new byte[12];//数据流
             //设置线圈的值需要用几个字节表示
@@ -426,7 +429,7 @@ namespace NorriTo.Utils
             try
             {
                 if (!newclient.Connected)
-                { newclient.Connect(ie); }
+                { Modbus_TCP_ReOpen(); }
 
                 byte[] ReceiveMessage = new byte[12];//数据流
                 //转换为数据流0x10
@@ -451,9 +454,9 @@ namespace NorriTo.Utils
                 newclient.Receive(ReceiveMessage);
                 return ReceiveMessage;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log.WriteLog("Modbus_X10:" + IP_Address, ex.Message);
                 return null;
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for the Modbus TCP controllers of the machines (devices that can't be had here).
-// One device per HOST:PORT argument, holding registers and coils from 0. Function codes 3, 6, 15
-// and 16 are answered with the MBAP header; 1 and 5 as RTU frames with CRC, as the request came.
+// One device per HOST:PORT argument, holding registers and coils from 0. Function codes 1, 3, 5, 6,
+// 15 and 16 are answered with the MBAP header.
 // Standard input lines "HOST:PORT REGISTER VALUE..." set registers from REGISTER on; a value with a
 // decimal point is a float over two registers, high word first.
 using System;
@@ -82,21 +82,14 @@ namespace Plc
             {
                 try
                 {
-                    byte[] head = new byte[8];
-                    while (ReadFull(stream, head, 0, 8))
+                    byte[] head = new byte[6];
+                    while (ReadFull(stream, head, 0, 6))
                     {
                         byte[] answer;
-                        if ((head[1] == 1 || head[1] == 5) && Crc(head, 6) == (head[6] | head[7] << 8))
-                        {
-                            lock (device) answer = Rtu(head, device);
-                        }
-                        else
-                        {
-                            byte[] frame = new byte[6 + (head[4] << 8 | head[5])];
-                            Array.Copy(head, frame, 8);
-                            if (!ReadFull(stream, frame, 8, frame.Length - 8)) break;
-                            lock (device) answer = Mbap(frame, device);
-                        }
+                        byte[] frame = new byte[6 + (head[4] << 8 | head[5])];
+                        Array.Copy(head, frame, 6);
+                        if (!ReadFull(stream, frame, 6, frame.Length - 6)) break;
+                        lock (device) answer = Mbap(frame, device);
                         stream.Write(answer, 0, answer.Length);
                     }
                 }
@@ -118,44 +111,23 @@ namespace Plc
             return true;
         }
 
-        /// <summary>RTU frame: unit, function, address, count or value, CRC low byte first.</summary>
-        static byte[] Rtu(byte[] request, Device device)
-        {
-            int address = request[2] << 8 | request[3];
-            int value = request[4] << 8 | request[5];
-            byte[] answer;
-            if (request[1] == 5)
-            {
-                device.Coils[address] = value == 0xFF00;
-                answer = (byte[])request.Clone();
-            }
-            else
-            {
-                int bytes = (value + 7) / 8;
-                answer = new byte[5 + bytes];
-                answer[0] = request[0];
-                answer[1] = 1;
-                answer[2] = (byte)bytes;
-                for (int i = 0; i < value; i++)
-                    if (device.Coils[address + i]) answer[3 + i / 8] |= (byte)(1 << (i % 8));
-            }
-            int crc = Crc(answer, answer.Length - 2);
-            answer[answer.Length - 2] = (byte)crc;
-            answer[answer.Length - 1] = (byte)(crc >> 8);
-            return answer;
-        }
-
         /// <summary>MBAP header (transaction, protocol, length, unit), then the function's PDU.</summary>
         static byte[] Mbap(byte[] request, Device device)
         {
             int function = request[7];
             int address = request[8] << 8 | request[9];
             int count = request[10] << 8 | request[11];
-            // Functions 6, 15 and 16 answer with their address and count or value.
+            // Functions 5, 6, 15 and 16 answer with their address and count or value.
             byte[] pdu = new byte[5];
             Array.Copy(request, 8, pdu, 1, 4);
             switch (function)
             {
+                case 1:
+                    pdu = new byte[2 + (count + 7) / 8];
+                    pdu[1] = (byte)(pdu.Length - 2);
+                    for (int i = 0; i < count; i++)
+                        if (device.Coils[address + i]) pdu[2 + i / 8] |= (byte)(1 << (i % 8));
+                    break;
                 case 3:
                     pdu = new byte[2 + 2 * count];
                     pdu[1] = (byte)(2 * count);
@@ -164,6 +136,9 @@ namespace Plc
                         pdu[2 + 2 * i] = (byte)(device.Registers[address + i] >> 8);
                         pdu[3 + 2 * i] = (byte)device.Registers[address + i];
                     }
+                    break;
+                case 5:
+                    device.Coils[address] = count == 0xFF00;
                     break;
                 case 6:
                     device.Registers[address] = (ushort)count;
@@ -189,19 +164,6 @@ namespace Plc
             answer[6] = request[6];
             Array.Copy(pdu, 0, answer, 7, pdu.Length);
             return answer;
-        }
-
-        /// <summary>Modbus CRC-16 (polynomial 0xA001 reflected, start 0xFFFF) of the first length bytes.</summary>
-        static int Crc(byte[] data, int length)
-        {
-            int crc = 0xFFFF;
-            for (int i = 0; i < length; i++)
-            {
-                crc ^= data[i];
-                for (int j = 0; j < 8; j++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1;
-            }
-            return crc;
         }
     }
 }

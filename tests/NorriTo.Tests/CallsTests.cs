@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using NorriTo.Common;
 using NorriTo.Server;
@@ -64,13 +65,20 @@ namespace NorriTo.Tests
                 Assert.Equal("1", mt.Modbus_Read_Coils_Value(1, 0, 1)[0]);
                 mt.Modbus_TCP_Close();
                 Assert.False(mt.getstate());
-                // The device goes away: once the reopen fails the read answers -1.
+                // The device restarts: the writes that find the connection closed reconnect by themselves.
                 Assert.True(mt.Modbus_TCP_Open());
                 rig.Plc.Dispose();
-                int code = 0;
-                for (int i = 0; i < 3 && code == 0; i++)
-                    code = mt.Modbus_Read_Holding_Register(1, 0, 1).code;
-                Assert.Equal(-1, code);
+                rig.StartPlc("127.0.0.1:5020");
+                for (int i = 0; i < 2; i++)
+                    try { mt.Modbus_Write_Single_Holding_Register(1, 0, 7); } catch (SocketException) { }
+                Assert.Equal(7, mt.Modbus_Write_Single_Holding_Register(1, 0, 7));
+                // Again: a read that finds the connection closed fails, even when its reopen works.
+                rig.Plc.Dispose();
+                rig.StartPlc("127.0.0.1:5020");
+                Assert.Equal(1, mt.Modbus_Read_Holding_Register(1, 0, 1).code);
+                // The device goes away: once the reopen fails the read answers -1.
+                rig.Plc.Dispose();
+                Assert.Equal(-1, mt.Modbus_Read_Holding_Register(1, 0, 1).code);
             }
         }
 

@@ -24,6 +24,11 @@ namespace NorriTo.Tests
                 rig.Set("127.0.0.1:5020 64 3.5");
                 rig.Ticks(2);
                 Assert.Equal(0, (int)rig.Next("E01", "2", "1")["int_flowmeter"]);
+                // Machine 16 counts on its preset meter from the meter's total at its stage start.
+                rig.Set("127.0.0.17:502 0 1");
+                rig.Next("E16", "1", "1");
+                rig.Set("127.0.0.1:5020 64 6.0");
+                rig.Next("E16", "2", "1", "2.5", 8);
             }
         }
 
@@ -64,7 +69,7 @@ namespace NorriTo.Tests
                 rig.Set("127.0.0.1:5020 590 125.5");
                 rig.Next("E01", "2", "1", "5.5", 1);
                 rig.Set("127.0.0.2:502 0 2");
-                Assert.Equal("5.5", (string)rig.Next("E01", "3", "1", "5.5", -1)["c_flow_max"]);
+                Assert.Equal("5.5", (string)rig.Next("E01", "3", "1", "5.5", 1)["c_flow_max"]);
                 rig.Next("E01", "1", "2");
                 rig.Next("E01", "2", "2");
                 rig.Set("127.0.0.2:502 0 0");
