@@ -53,8 +53,6 @@ namespace NorriTo.Utils
         /// <returns></returns>
         public bool Modbus_TCP_Open()
         {
-            // Unused.
-            int i = 500;
             // Throws FormatException on a malformed address; only SocketException is caught below.
             IPAddress ip = IPAddress.Parse(IP_Address);
             ie = new IPEndPoint(ip, Convert.ToInt32(PC_Port));
@@ -83,12 +81,8 @@ namespace NorriTo.Utils
 
         public bool Modbus_TCP_ReOpen()
         {
-            bool flag = true;
-            int i = 500;
             // Throws NullReferenceException if Modbus_TCP_Open was never called.
             newclient.Close();
-            ie = null;
-            newclient = null;
             IPAddress ip = IPAddress.Parse(IP_Address);
             ie = new IPEndPoint(ip, Convert.ToInt32(PC_Port));
 
@@ -107,7 +101,7 @@ namespace NorriTo.Utils
                 Log.WriteLog("连接Modbus_TCP服务器失败:" + IP_Address, e.Message);
                 return false;
             }
-            return flag;
+            return true;
         }
 
 
@@ -145,27 +139,24 @@ namespace NorriTo.Utils
             byte[] coilvalue = new byte[byteNumber];//定义线圈值的数组
             // MBAP header with transaction id 1, protocol 0 and length 6, then unit, function 1,
             // start and count big-endian, as Modbus_Read_Holding_Register sends.
-            byte[] Send_B_UShortArray = new byte[] { 0, 1, 0, 0, 0, 6, Convert.ToByte(id), 1, Convert.ToByte(address / 256), Convert.ToByte(address % 256), Convert.ToByte(number / 256), Convert.ToByte(number % 256) };//定义发送数组
-
-            // Unused.
-            byte[] sendmessage = new byte[5 + 2 * number];
-            newclient.Send(Send_B_UShortArray);
+            byte[] bytes = new byte[] { 0, 1, 0, 0, 0, 6, Convert.ToByte(id), 1, Convert.ToByte(address / 256), Convert.ToByte(address % 256), Convert.ToByte(number / 256), Convert.ToByte(number % 256) };//定义发送数组
+            newclient.Send(bytes);
             // Gives the device time to answer before the single Receive call.
             Thread.Sleep(200);//等待200毫秒
             //接受服务器返回值
-            int CountBit = newclient.Receive(Receivevalue, Receivevalue.Length, System.Net.Sockets.SocketFlags.None);
+            newclient.Receive(Receivevalue, Receivevalue.Length, System.Net.Sockets.SocketFlags.None);
             for (int j = 0; j < byteNumber; j++)
             {
                 // Coil data is read from offset 9 of the reply, i.e. right after the MBAP header,
                 // function and byte count.
                 coilvalue[j] = Receivevalue[j + 9];
-                int sss = coilvalue[j];
+                int bits = coilvalue[j];
                 // Bits are unpacked least significant first, so coil address+0 is bit 0 of the
                 // first byte.
                 for (int i = 0; (j * 8 + i < number) && i < 8; i++)
                 {
-                    Strcoilvalue[j * 8 + i] = ((sss & 0x01).ToString());
-                    sss = sss >> 1;
+                    Strcoilvalue[j * 8 + i] = (bits & 0x01).ToString();
+                    bits = bits >> 1;
                 }
             }
             return Strcoilvalue;
@@ -269,10 +260,10 @@ namespace NorriTo.Utils
             catch (Exception ex)
             {
 
-                Console.WriteLine("Modbus_X03:" + IP_Address + "|Error:" + ret.code + "", ex.Message);
+                Console.WriteLine("Modbus_X03:" + IP_Address + "|Error:" + ret.code, ex.Message);
                 // 执行重连
                 ret.code = Modbus_TCP_ReOpen() ? 1 : -1;
-                Log.WriteLog("Modbus_X03:" + IP_Address + "|reOpen:" + ret.code + "", ex.Message);
+                Log.WriteLog("Modbus_X03:" + IP_Address + "|reOpen:" + ret.code, ex.Message);
                 return ret;
             }
         }
@@ -292,14 +283,8 @@ namespace NorriTo.Utils
             }
             byte[] ReceiveMessage = new byte[12];//数据流
             byte[] bytes = new byte[12];
-            byte[] sendmessage = new byte[6];
-            byte[] CRC = new byte[2];
-
-            byte err;
             try
             {
-                if (value) { err = 0xff; }
-                else { err = 0x00; }
                 // MBAP header with transaction id 1, protocol 0 and length 6, then unit, function 5
                 // and address.
                 bytes[1] = 1;
@@ -349,7 +334,6 @@ namespace NorriTo.Utils
         {
             if (!newclient.Connected)
             { Modbus_TCP_ReOpen(); }
-            int hexValue;
             byte[] ReceiveMessage = new byte[12];//数据流
             // Function 6 with an MBAP header; value must be 0..65535 or Convert.ToByte throws.
             byte[] sendmessage = new byte[]{0,1,0,0,0,6,Convert.ToByte(id),6,Convert.ToByte(address/256),Convert.ToByte(address%256),Convert.ToByte(value/256),Convert.ToByte(value%256)};
@@ -358,8 +342,7 @@ namespace NorriTo.Utils
             //接受服务器返回值
             newclient.Receive(ReceiveMessage);
             // Returns the value echoed in the last two bytes of the 12-byte reply.
-            hexValue = ReceiveMessage[10] * 256 + ReceiveMessage[11];
-            return hexValue;
+            return ReceiveMessage[10] * 256 + ReceiveMessage[11];
         }
 
         /// <summary>
@@ -445,8 +428,8 @@ namespace NorriTo.Utils
                 for (int i = 0; i < value.Length; i++)
                 {
                     // Each register is sent big-endian: 300 becomes 0x01, 0x2C.
-                    sendmessage[13 + i * 2] = Convert.ToByte(value[(int)(i)] / 256);
-                    sendmessage[13 + i * 2 + 1] = Convert.ToByte(value[(int)(i)] % 256);
+                    sendmessage[13 + i * 2] = Convert.ToByte(value[i] / 256);
+                    sendmessage[13 + i * 2 + 1] = Convert.ToByte(value[i] % 256);
                 }
                 newclient.Send(sendmessage);
 
@@ -463,7 +446,7 @@ namespace NorriTo.Utils
         public bool getstate()
         {
             // False before Modbus_TCP_Open as well as after a disconnect.
-            return newclient != null && newclient.Connected ? true : false;
+            return newclient != null && newclient.Connected;
         }
     }
 }
