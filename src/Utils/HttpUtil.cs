@@ -23,7 +23,6 @@ namespace NorriTo.Utils
             string responsetxt = "";
             try
             {
-                System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 // POST paths are resolved under "/api/", while HttpGet uses the bare server root;
                 // callers must pass paths that match.
                 string urlHead = "http://" + Server_address + "/api/";
@@ -44,7 +43,6 @@ namespace NorriTo.Utils
                 System.Net.HttpWebResponse response;
 
                 response = (System.Net.HttpWebResponse)request.GetResponse();
-                responsetxt = "";
                 using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     responsetxt = sr.ReadToEnd();
@@ -65,7 +63,6 @@ namespace NorriTo.Utils
             string responsetxt = "";
             try
             {
-                System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 // No "/api/" prefix here, unlike HttpPost.
                 string urlHead = "http://" + Server_address + "/";
                 HttpWebRequest request = (HttpWebRequest)System.Net.WebRequest.Create(urlHead + url);
@@ -78,7 +75,6 @@ namespace NorriTo.Utils
                 System.Net.HttpWebResponse response;
 
                 response = (System.Net.HttpWebResponse)request.GetResponse();
-                responsetxt = "";
                 using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     responsetxt = sr.ReadToEnd();
