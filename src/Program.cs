@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using NorriTo.Common;
 using NorriTo.Server;
@@ -29,7 +28,7 @@ namespace NorriTo
         private static WebSocketServer server = new WebSocketServer();
 
         private static volatile bool _closing = false;
-        private static int _lock1 = 0;
+        private static int _lock = 0;
         private static Modbus_TCP_RTU mt_new1;
         private static System.Threading.Timer timer;
 
@@ -37,7 +36,7 @@ namespace NorriTo
         private static bool nPlc1_conn = false;
         private static int nPlc1_err_time = 0;
         private static int exe_times = 0;  //用于清理控制台户
-        private static int exe_time2 = 0;  //最后上报时，发送的标识，暂定24次
+        private static int rcd_times = 0;  //最后上报时，发送的标识，暂定24次
         #endregion 变量定义
         #region Win32
         private enum CtrlType
@@ -95,30 +94,28 @@ namespace NorriTo
             #endregion
 
             #region 初始化日志
-            StringBuilder sbLog = new StringBuilder();
             var exeFile = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
             exeFile = System.IO.Path.GetDirectoryName(exeFile);
-            sbLog.Append(System.IO.Path.Combine(exeFile, "log4net.Config"));
-            var tt = sbLog.ToString().Substring(5).TrimStart('\\');
-            if (System.IO.File.Exists(tt))
+            var logConfig = System.IO.Path.Combine(exeFile, "log4net.Config").Substring(5).TrimStart('\\');
+            if (System.IO.File.Exists(logConfig))
             {
-                XmlConfigurator.Configure(new System.IO.FileInfo(tt));
+                XmlConfigurator.Configure(new System.IO.FileInfo(logConfig));
             }
             #endregion
 
             #region 获取数据库数据 PLC连接参数
-            List<c710> tt1 = Functions.getEquipments();
+            List<c710> equipments = Functions.getEquipments();
             // Without equipment rows there is nothing to poll, so the service stops here.
-            if (tt1 == null || tt1.Count == 0)
+            if (equipments == null || equipments.Count == 0)
             {
                 Log.WriteLog("getEquipments", "后台通讯失败!");
                 return;
             }
 
-            InitCommonVars.g_equipments = tt1;
+            InitCommonVars.g_equipments = equipments;
             List<newPlc> tempPlcs = new List<newPlc>();
             int plcNum = 0;
-            foreach (var t in tt1)
+            foreach (var t in equipments)
             {
                 newPlc np = new newPlc();
                 np.id_equipment = t.c710_id;
@@ -271,7 +268,7 @@ namespace NorriTo
             // Guard against overlapping ticks: if the previous tick still holds the flag, this one
             // returns at once and is skipped rather than queued. The flag is cleared only at the
             // end of the method, so every path after this point must reach that reset.
-            while (Interlocked.Exchange(ref _lock1, 1) == 1) //1是表示要设定的值，_lock是地址  
+            while (Interlocked.Exchange(ref _lock, 1) == 1) //1是表示要设定的值，_lock是地址  
             {
                 Console.WriteLine("Thread Executing...");
                 return;
@@ -287,10 +284,9 @@ namespace NorriTo
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             try
             {
-                int[] newPlc_Registers = new int[10];
                 ushort[] buffer = new ushort[2];
                 float temp_floatValue = 0;
-                int temp_intValue = -1;
+                int cur_state = -1;
                 dealNewPlc();
                 Console.WriteLine("dealNewPlc Success");
                 for (int i = 0; i < InitCommonVars.g_new_Plcs.Count; i++)
@@ -345,13 +341,13 @@ namespace NorriTo
                     }
 
                     Console.WriteLine("old PLC " + (i + 1).ToString() + "Read Success");
-                    newPlc_Registers = plcGetRet.data;
+                    int[] oldPlc_Registers = plcGetRet.data;
                     #region 获取各种数据
                     //获取压力
-                    buffer[0] = (ushort)newPlc_Registers[8];
-                    buffer[1] = (ushort)newPlc_Registers[7];
+                    buffer[0] = (ushort)oldPlc_Registers[8];
+                    buffer[1] = (ushort)oldPlc_Registers[7];
                     temp_floatValue = MesConvert.getFloat(buffer, 0, false);
-                    temp_intValue = newPlc_Registers[0];
+                    cur_state = oldPlc_Registers[0];
 
                     InitCommonVars.g_new_Plcs[i].water_press = temp_floatValue.ToString("F3");
 
@@ -359,7 +355,7 @@ namespace NorriTo
                     // first reading after a reset always replaces it.
                     InitCommonVars.g_new_Plcs[i].c_max_water = Math.Max(Convert.ToDecimal(temp_floatValue), InitCommonVars.g_new_Plcs[i].c_max_water);
 
-                    InitCommonVars.g_new_Plcs[i].state = temp_intValue;
+                    InitCommonVars.g_new_Plcs[i].state = cur_state;
 
                     #endregion 获取各种数据
 
@@ -368,14 +364,14 @@ namespace NorriTo
                     // record (c_state "0") when the stage is 0 or negative. A changed stage
                     // produces a finish record for the old stage and a start record for the new
                     // one.
-                    if (InitCommonVars.g_new_Plcs[i].last_state == temp_intValue)
+                    if (InitCommonVars.g_new_Plcs[i].last_state == cur_state)
                     {
                         #region 没变化，略过
                         try
                         {
                             #region 实时
 
-                            if (temp_intValue > 0)
+                            if (cur_state > 0)
                             {
                                 uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
 
@@ -417,14 +413,13 @@ namespace NorriTo
                                     if (InitCommonVars.g_new_Plcs[i].flowMeter > 0)
                                     {
                                         flowmeter fm = InitCommonVars.flowMeterDict[InitCommonVars.g_new_Plcs[i].flowMeter];
-                                        decimal lastFlows = fm.curFlow;
                                         // The flow is the meter's total minus the start mark. A
                                         // zero or negative result, for example after a meter total
                                         // drops, is reported as "0".
-                                        decimal curFollows = lastFlows - InitCommonVars.g_new_Plcs[i].flow_start;
+                                        decimal curFlows = fm.curFlow - InitCommonVars.g_new_Plcs[i].flow_start;
                                         tempflows = fm.curFlow.ToString();
-                                        InitCommonVars.g_new_Plcs[i].flow = curFollows > 0 ? curFollows.ToString() : "0";
-                                        rdc_temp.c_cur_flow = curFollows > 0 ? curFollows.ToString() : "0";
+                                        InitCommonVars.g_new_Plcs[i].flow = curFlows > 0 ? curFlows.ToString() : "0";
+                                        rdc_temp.c_cur_flow = curFlows > 0 ? curFlows.ToString() : "0";
                                     }
                                     else
                                     {
@@ -442,7 +437,7 @@ namespace NorriTo
                                 #endregion
                                 rdc_temp.c_equipment = InitCommonVars.g_new_Plcs[i].id_equipment;
                                 rdc_temp.c_reportId = InitCommonVars.g_new_Plcs[i].id_rpt03;
-                                rdc_temp.c_step = temp_intValue.ToString();
+                                rdc_temp.c_step = cur_state.ToString();
                                 rdc_temp.c_date = date;
                                 rdc_temp.c_state = "2";
                                 rdc_temp.c_cur_water = InitCommonVars.g_new_Plcs[i].water_press;
@@ -486,46 +481,46 @@ namespace NorriTo
                             // when a stage was already running at service start. That exception is
                             // caught below and only logged. The running record was added before
                             // this block, so it is still uploaded.
-                            DateTime tt = DateTime.Now;
+                            DateTime now = DateTime.Now;
                             if (InitCommonVars.g_new_Plcs[i].state == 1)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].feed_date_begin);
-                                InitCommonVars.g_new_Plcs[i].feed_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].feed_date_begin);
+                                InitCommonVars.g_new_Plcs[i].feed_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 2)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].squeeze_date_begin);
-                                InitCommonVars.g_new_Plcs[i].squeeze_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].squeeze_date_begin);
+                                InitCommonVars.g_new_Plcs[i].squeeze_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 3)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].back_flush_date_begin);
-                                InitCommonVars.g_new_Plcs[i].back_flush_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].back_flush_date_begin);
+                                InitCommonVars.g_new_Plcs[i].back_flush_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 4)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].drawdown_press_date_begin);
-                                InitCommonVars.g_new_Plcs[i].drawdown_press_drua = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].drawdown_press_date_begin);
+                                InitCommonVars.g_new_Plcs[i].drawdown_press_drua = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 5)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].single_back_flush_date_begin);
-                                InitCommonVars.g_new_Plcs[i].single_back_flush_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].single_back_flush_date_begin);
+                                InitCommonVars.g_new_Plcs[i].single_back_flush_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 6)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].fore_blow_date_begin);
-                                InitCommonVars.g_new_Plcs[i].fore_blow_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].fore_blow_date_begin);
+                                InitCommonVars.g_new_Plcs[i].fore_blow_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 7)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].left_flush_date_begin);
-                                InitCommonVars.g_new_Plcs[i].left_flush_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].left_flush_date_begin);
+                                InitCommonVars.g_new_Plcs[i].left_flush_dura = (int)(now - begin).TotalSeconds;
                             }
                             else if (InitCommonVars.g_new_Plcs[i].state == 8)
                             {
-                                DateTime t = DateTime.Parse(InitCommonVars.g_new_Plcs[i].right_flush_date_begin);
-                                InitCommonVars.g_new_Plcs[i].right_flush_dura = (int)(tt - t).TotalSeconds;
+                                DateTime begin = DateTime.Parse(InitCommonVars.g_new_Plcs[i].right_flush_date_begin);
+                                InitCommonVars.g_new_Plcs[i].right_flush_dura = (int)(now - begin).TotalSeconds;
                             }
                             #endregion 不断刷新时间
                         }
@@ -551,11 +546,10 @@ namespace NorriTo
                                 if (InitCommonVars.g_new_Plcs[i].flowMeter > 0)
                                 {
                                     flowmeter fm = InitCommonVars.flowMeterDict[InitCommonVars.g_new_Plcs[i].flowMeter];
-                                    decimal lastFlows = fm.curFlow;
-                                    decimal curFollows = lastFlows - InitCommonVars.g_new_Plcs[i].flow_start;
-                                    InitCommonVars.g_new_Plcs[i].flow = curFollows > 0 ? curFollows.ToString() : "0";
-                                    rdc_temp.c_cur_flow = curFollows > 0 ? curFollows.ToString() : "0";
-                                    rdc_temp.c_flow_max = curFollows > 0 ? curFollows.ToString() : "0";
+                                    decimal curFlows = fm.curFlow - InitCommonVars.g_new_Plcs[i].flow_start;
+                                    InitCommonVars.g_new_Plcs[i].flow = curFlows > 0 ? curFlows.ToString() : "0";
+                                    rdc_temp.c_cur_flow = curFlows > 0 ? curFlows.ToString() : "0";
+                                    rdc_temp.c_flow_max = curFlows > 0 ? curFlows.ToString() : "0";
                                     //unbind
                                     InitCommonVars.g_new_Plcs[i].flowMeter = -1;
                                     fm.occupied = false;
@@ -644,12 +638,12 @@ namespace NorriTo
                         #region  一段程序开始标记
                         // The start record is added after the finish record, so the backend
                         // receives the two in order with the same timestamp.
-                        if (temp_intValue > 0)
+                        if (cur_state > 0)
                         {
                             uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
                             rdc_temp.c_equipment = InitCommonVars.g_new_Plcs[i].id_equipment;
                             rdc_temp.c_reportId = InitCommonVars.g_new_Plcs[i].id_rpt03;
-                            rdc_temp.c_step = temp_intValue.ToString();
+                            rdc_temp.c_step = cur_state.ToString();
                             rdc_temp.c_date = date;
                             rdc_temp.c_state = "1";
                             rdc_temp.c_cur_flow = "0";
@@ -667,7 +661,7 @@ namespace NorriTo
 
                         // A begin time is recorded only for stages 1 to 8. Other positive stage
                         // values get start and finish records but no duration.
-                        switch (temp_intValue)
+                        switch (cur_state)
                         {
                             case 1:
                                 InitCommonVars.g_new_Plcs[i].feed_state = 1;
@@ -707,7 +701,7 @@ namespace NorriTo
                         #endregion 一段程序开始标记
                         // last_state is updated only after both records are built, because the
                         // finish branch above still needs the old value.
-                        InitCommonVars.g_new_Plcs[i].last_state = temp_intValue;
+                        InitCommonVars.g_new_Plcs[i].last_state = cur_state;
                     }
                     #endregion 对比状态变化，生成控制台数据
                     #endregion 大循环 处理单个设备
@@ -734,10 +728,10 @@ namespace NorriTo
                 // disconnected.
                 if (rdc.Count > 0)
                 {
-                    // The second argument is true once every 24 ticks. exe_time2 cycles through 1
+                    // The second argument is true once every 24 ticks. rcd_times cycles through 1
                     // to 24 after the first round, so from a start of 0 the first true is on tick
                     // 25.
-                    if (Functions.uploadRealData(rdc, exe_time2 >= 24))
+                    if (Functions.uploadRealData(rdc, rcd_times >= 24))
                     {
                         Console.WriteLine("PLC Real Data Upload Success");
                     }
@@ -805,10 +799,10 @@ namespace NorriTo
                 Console.WriteLine("dotime Upload2 Error:" + ex.Message);
             }
 
-            if (exe_time2 >= 24) { exe_time2 = 0; }
-            exe_time2++;
+            if (rcd_times >= 24) { rcd_times = 0; }
+            rcd_times++;
             // Releases the guard taken at the top, so the next tick can run.
-            Interlocked.Exchange(ref _lock1, 0);
+            Interlocked.Exchange(ref _lock, 0);
             Console.WriteLine("Thread End");
         }
         /// <summary>
@@ -820,11 +814,11 @@ namespace NorriTo
             {
                 // The whole device list is sent each tick, including the stage flags before they
                 // advance.
-                frontWebsocket tsot = new frontWebsocket();
-                tsot.type = "new";
-                tsot.data = InitCommonVars.g_new_Plcs;
+                frontWebsocket msg = new frontWebsocket();
+                msg.type = "new";
+                msg.data = InitCommonVars.g_new_Plcs;
 
-                string json = JsonConvert.SerializeObject(tsot);
+                string json = JsonConvert.SerializeObject(msg);
                 sendMsg(json);
             }
             catch (Exception ex)
@@ -855,7 +849,6 @@ namespace NorriTo
                 // 连接成功 进入正常处理流程
                 if (nPlc1_conn)
                 {
-                    int[] newPlc_Registers = new int[100];
                     // Reads 100 registers from address 0 and 34 from address 560 on slave 1. Both
                     // reads must return in full before any value is taken.
                     ModbusServer.ModBus_03_ret newPlc_1 = mt_new1.Modbus_Read_Holding_Register(1, 0, 100);
@@ -867,15 +860,14 @@ namespace NorriTo
                         // a reconnect.
                         throw new Exception("Read New Plc1 Error1");
                     }
-                    newPlc_Registers = newPlc_1.data;
+                    int[] newPlc_Registers = newPlc_1.data;
                     ModbusServer.ModBus_03_ret newPlc_1_2 = mt_new1.Modbus_Read_Holding_Register(1, 560, 34);
-                    int[] newPlc_Registers2 = new int[34];
                     if (newPlc_1_2.code != 0 || newPlc_1_2.data.Length < 34)
                     {
                         nPlc1_conn = false;
                         throw new Exception("Read New Plc1 Error2");
                     }
-                    newPlc_Registers2 = newPlc_1_2.data;
+                    int[] newPlc_Registers2 = newPlc_1_2.data;
                     ushort[] buffer = new ushort[2];
 
                     #region plc1    ------------------------------------
@@ -892,9 +884,9 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[33];
                     buffer[1] = (ushort)newPlc_Registers[32];
-                    float tmp_b = MesConvert.getFloat(buffer, 0, false);
-                    InitCommonVars.g_new_Plcs[0].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[0].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[0].c_max_glue);
+                    float glue_value = MesConvert.getFloat(buffer, 0, false);
+                    InitCommonVars.g_new_Plcs[0].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[0].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[0].c_max_glue);
 
                     // Meter 1's total is read from the second block, offset 30 and 31, which is
                     // registers 590 and 591.
@@ -919,10 +911,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[35];
                     buffer[1] = (ushort)newPlc_Registers[34];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[1].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[1].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[1].c_max_glue);
+                    InitCommonVars.g_new_Plcs[1].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[1].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[1].c_max_glue);
                     #endregion plc2 ------------------------------------
 
                     #region plc3    ------------------------------------
@@ -936,10 +928,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[37];
                     buffer[1] = (ushort)newPlc_Registers[36];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[2].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[2].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[2].c_max_glue);
+                    InitCommonVars.g_new_Plcs[2].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[2].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[2].c_max_glue);
 
                     // Meters follow devices 1, 3, 5, 7, 9, 11, 13 and 15 in turn, as meters 1 to
                     // 8. The even devices have no meter reading here.
@@ -961,10 +953,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[39];
                     buffer[1] = (ushort)newPlc_Registers[38];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[3].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[3].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[3].c_max_glue);
+                    InitCommonVars.g_new_Plcs[3].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[3].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[3].c_max_glue);
                     #endregion plc4 ------------------------------------
 
 
@@ -979,9 +971,9 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[41];
                     buffer[1] = (ushort)newPlc_Registers[40];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
-                    InitCommonVars.g_new_Plcs[4].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[4].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[4].c_max_glue);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
+                    InitCommonVars.g_new_Plcs[4].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[4].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[4].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers[75];
                     buffer[1] = (ushort)newPlc_Registers[74];
@@ -1001,9 +993,9 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[43];
                     buffer[1] = (ushort)newPlc_Registers[42];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
-                    InitCommonVars.g_new_Plcs[5].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[5].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[5].c_max_glue);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
+                    InitCommonVars.g_new_Plcs[5].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[5].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[5].c_max_glue);
                     #endregion plc6 ------------------------------------
 
                     #region plc7    ------------------------------------
@@ -1017,10 +1009,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[45];
                     buffer[1] = (ushort)newPlc_Registers[44];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[6].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[6].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[6].c_max_glue);
+                    InitCommonVars.g_new_Plcs[6].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[6].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[6].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers2[16];
                     buffer[1] = (ushort)newPlc_Registers2[15];
@@ -1040,10 +1032,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[47];
                     buffer[1] = (ushort)newPlc_Registers[46];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[7].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[7].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[7].c_max_glue);
+                    InitCommonVars.g_new_Plcs[7].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[7].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[7].c_max_glue);
                     #endregion plc8 ------------------------------------
 
                     #region plc9    ------------------------------------
@@ -1057,10 +1049,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[49];
                     buffer[1] = (ushort)newPlc_Registers[48];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[8].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[8].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[8].c_max_glue);
+                    InitCommonVars.g_new_Plcs[8].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[8].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[8].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers2[1];
                     buffer[1] = (ushort)newPlc_Registers2[0];
@@ -1080,9 +1072,9 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[51];
                     buffer[1] = (ushort)newPlc_Registers[50];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
-                    InitCommonVars.g_new_Plcs[9].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[9].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[9].c_max_glue);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
+                    InitCommonVars.g_new_Plcs[9].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[9].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[9].c_max_glue);
                     #endregion plc10 ------------------------------------
 
                     #region plc11    ------------------------------------
@@ -1096,10 +1088,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[53];
                     buffer[1] = (ushort)newPlc_Registers[52];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[10].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[10].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[10].c_max_glue);
+                    InitCommonVars.g_new_Plcs[10].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[10].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[10].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers[69];
                     buffer[1] = (ushort)newPlc_Registers[68];
@@ -1119,10 +1111,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[55];
                     buffer[1] = (ushort)newPlc_Registers[54];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[11].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[11].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[11].c_max_glue);
+                    InitCommonVars.g_new_Plcs[11].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[11].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[11].c_max_glue);
                     #endregion plc12 ------------------------------------
 
                     #region plc13    ------------------------------------
@@ -1136,9 +1128,9 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[57];
                     buffer[1] = (ushort)newPlc_Registers[56];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
-                    InitCommonVars.g_new_Plcs[12].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[12].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[12].c_max_glue);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
+                    InitCommonVars.g_new_Plcs[12].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[12].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[12].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers[67];
                     buffer[1] = (ushort)newPlc_Registers[66];
@@ -1158,10 +1150,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[59];
                     buffer[1] = (ushort)newPlc_Registers[58];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[13].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[13].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[13].c_max_glue);
+                    InitCommonVars.g_new_Plcs[13].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[13].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[13].c_max_glue);
                     #endregion plc14 ------------------------------------
 
                     #region plc15    ------------------------------------
@@ -1175,10 +1167,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[61];
                     buffer[1] = (ushort)newPlc_Registers[60];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[14].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[14].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[14].c_max_glue);
+                    InitCommonVars.g_new_Plcs[14].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[14].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[14].c_max_glue);
 
                     buffer[0] = (ushort)newPlc_Registers[65];
                     buffer[1] = (ushort)newPlc_Registers[64];
@@ -1198,10 +1190,10 @@ namespace NorriTo
 
                     buffer[0] = (ushort)newPlc_Registers[63];
                     buffer[1] = (ushort)newPlc_Registers[62];
-                    tmp_b = MesConvert.getFloat(buffer, 0, false);
+                    glue_value = MesConvert.getFloat(buffer, 0, false);
 
-                    InitCommonVars.g_new_Plcs[15].glue_press = tmp_b.ToString("F3");
-                    InitCommonVars.g_new_Plcs[15].c_max_glue = Math.Max(Convert.ToDecimal(tmp_b), InitCommonVars.g_new_Plcs[15].c_max_glue);
+                    InitCommonVars.g_new_Plcs[15].glue_press = glue_value.ToString("F3");
+                    InitCommonVars.g_new_Plcs[15].c_max_glue = Math.Max(Convert.ToDecimal(glue_value), InitCommonVars.g_new_Plcs[15].c_max_glue);
                     #endregion plc16 ------------------------------------
                 }
                 #endregion dealNewPlc
