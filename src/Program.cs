@@ -278,7 +278,7 @@ namespace NorriTo
             if (exe_times >= 50) { Console.Clear(); exe_times = 0; }
             exe_times++;
             //a. 拼接要上传的控制台数据
-            List<uplodaRcd.realDataClass> rdc = new List<uplodaRcd.realDataClass>();
+            List<uploadRcd.realDataClass> rdc = new List<uploadRcd.realDataClass>();
 
             //保持数据刷新时间一致
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -373,7 +373,7 @@ namespace NorriTo
 
                             if (cur_state > 0)
                             {
-                                uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
+                                uploadRcd.realDataClass rdc_temp = new uploadRcd.realDataClass();
 
                                 #region 流速
                                 // Flow is tracked only while the stage stays at 1. Because this
@@ -454,7 +454,7 @@ namespace NorriTo
                             }
                             else
                             {
-                                uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
+                                uploadRcd.realDataClass rdc_temp = new uploadRcd.realDataClass();
                                 rdc_temp.c_equipment = InitCommonVars.g_new_Plcs[i].id_equipment;
                                 rdc_temp.c_reportId = InitCommonVars.g_new_Plcs[i].id_rpt03;
                                 rdc_temp.c_step = "0";
@@ -538,7 +538,7 @@ namespace NorriTo
                         // ends. It carries the old stage number and the final flow.
                         if (InitCommonVars.g_new_Plcs[i].last_state > 0)
                         {
-                            uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
+                            uploadRcd.realDataClass rdc_temp = new uploadRcd.realDataClass();
                             rdc_temp.int_flowmeter = InitCommonVars.g_new_Plcs[i].flowMeter;
                             #region 取流策的流量
                             if (InitCommonVars.g_new_Plcs[i].last_state == 1)
@@ -640,7 +640,7 @@ namespace NorriTo
                         // receives the two in order with the same timestamp.
                         if (cur_state > 0)
                         {
-                            uplodaRcd.realDataClass rdc_temp = new uplodaRcd.realDataClass();
+                            uploadRcd.realDataClass rdc_temp = new uploadRcd.realDataClass();
                             rdc_temp.c_equipment = InitCommonVars.g_new_Plcs[i].id_equipment;
                             rdc_temp.c_reportId = InitCommonVars.g_new_Plcs[i].id_rpt03;
                             rdc_temp.c_step = cur_state.ToString();

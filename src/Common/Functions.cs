@@ -33,7 +33,7 @@ namespace NorriTo.Common
             return res;
         }
 
-        public static bool uploadRcd(uplodaRcd.commonClass data)
+        public static bool uploadRcd(uploadRcd.commonClass data)
         {
             bool ret = false;
             try
@@ -67,7 +67,7 @@ namespace NorriTo.Common
             return ret;
         }
 
-        public static bool uploadRealData(List<uplodaRcd.realDataClass> rdcList,bool flag_rcd)
+        public static bool uploadRealData(List<uploadRcd.realDataClass> rdcList,bool flag_rcd)
         {
             bool ret = false;
             try

@@ -20,7 +20,7 @@ namespace NorriTo.Tests
                 rig.StartBackend();
                 var plc = new newPlc { id_equipment = "E05" };
                 InitCommonVars.g_new_Plcs = new List<newPlc> { plc };
-                var record = new uplodaRcd.commonClass { c_equipment = "E05", c_reportId = "", c_step = "1", c_state = "1" };
+                var record = new uploadRcd.commonClass { c_equipment = "E05", c_reportId = "", c_step = "1", c_state = "1" };
                 Assert.True(Functions.uploadRcd(record));
                 string opened = rig.Backend.Lines[rig.Backend.WaitFor(l => l.EndsWith(" for E05"))].Split(' ')[3];
                 Assert.Equal(opened, plc.id_rpt03);

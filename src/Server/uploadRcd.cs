@@ -3,7 +3,7 @@ namespace NorriTo.Server
     /// <summary>
     /// Payload shapes for the uploadRcd and uploadRealData calls.
     /// </summary>
-    public class uplodaRcd
+    public class uploadRcd
     {
         public class commonClass
         {
