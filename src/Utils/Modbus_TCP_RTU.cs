@@ -391,9 +391,9 @@ namespace NorriTo.Utils
                 sendmessage[i] = bytes[i];
             }
             // Data bytes go first byte first, as Modbus_Read_Coils_Value unpacks them.
-            for (int i = byteNumber; i > 0; i--)
+            for (int i = 0; i < byteNumber; i++)
             {
-                sendmessage[13 + i - 1] = Convert.ToByte(intvalue[i - 1]);
+                sendmessage[13 + i] = Convert.ToByte(intvalue[i]);
             }
             newclient.Send(sendmessage);
 
